@@ -1,0 +1,18 @@
+namespace Ixtetor.Galralin.Batching.EntityBatches;
+
+public abstract partial class EntityBatchAppService<
+        TEntityRow,
+        TDto,
+        TRowDto>
+    where TEntityRow : EntityBatchRow
+    where TDto : class, IEntityBatchRowOutputDto, new()
+    where TRowDto : class, IEntityBatchRowDto, new()
+{
+    #region Scopped
+
+    #endregion
+
+    #region Update
+
+    #endregion
+}
