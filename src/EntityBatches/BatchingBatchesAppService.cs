@@ -150,7 +150,7 @@ public abstract class BatchingBatchesAppService : GalralinBatchingAppService
             dto.RowTypes = new[] { entityConfiguration.RowType }
                 .Union(entityConfiguration.RowType.GetBaseClasses(includeObject: true))
                 .Select(x => x.Name.RemovePostFix(["BatchRow"]))
-                .Where(x => x != nameof(Entity<Guid>))
+                .TakeWhile(x => x != nameof(Entity<Guid>))
                 .ToList();
         }
 

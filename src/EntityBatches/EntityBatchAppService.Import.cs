@@ -356,6 +356,16 @@ public abstract partial class EntityBatchAppService<
         return entityRow;
     }
 
+    protected virtual TEntityRow MapToEntityRow(TRowDto row, EntityBatch entityBatch)
+    {
+        var entityRow = ObjectMapper.Map<TRowDto, TEntityRow>(row);
+        entityRow.Id = GuidGenerator.Create();
+        entityRow.EntityBatchId = entityBatch.Id;
+        entityRow.TenantId = CurrentTenant.Id;
+        AuditPropertySetter.SetCreationProperties(entityRow);
+        return entityRow;
+    }
+
     protected virtual async Task ValidateRowAsync(TRowDto row, TEntityRow entityRow)
     {
         var errors = new List<ValidationResult>();
