@@ -1,5 +1,4 @@
 // Stand-in for the Galralin framework: entities, extra properties, auditing, memory repositories and identity users.
-using System.Collections.Concurrent;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Ixtetor.Galralin.Auditing;
@@ -189,12 +188,24 @@ namespace Ixtetor.Galralin.Domain.Repositories
         where TEntity : Entity<TKey>
         where TKey : notnull
     {
-        private readonly ConcurrentDictionary<TKey, TEntity> _entities = new();
+        private readonly OrderedDictionary<TKey, TEntity> _entities = new();
 
-        protected IQueryable<TEntity> GetQueryable() => _entities.Values.AsQueryable();
+        /// <summary>A snapshot of the entities, in the order of their insertion.</summary>
+        protected IQueryable<TEntity> GetQueryable()
+        {
+            lock (_entities)
+            {
+                return _entities.Values.ToList().AsQueryable();
+            }
+        }
 
         public Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
-            => Task.FromResult(_entities.TryGetValue(id, out var entity) ? entity : throw new EntityNotFoundException(typeof(TEntity), id));
+        {
+            lock (_entities)
+            {
+                return Task.FromResult(_entities.TryGetValue(id, out var entity) ? entity : throw new EntityNotFoundException(typeof(TEntity), id));
+            }
+        }
 
         public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default)
             => Task.FromResult(GetQueryable().Where(predicate).ToList());
@@ -203,9 +214,12 @@ namespace Ixtetor.Galralin.Domain.Repositories
         {
             auditPropertySetter.SetCreationProperties(entity);
             RenewConcurrencyStamp(entity);
-            if (!_entities.TryAdd(entity.Id, entity))
+            lock (_entities)
             {
-                throw new GalralinException($"An entity of type {typeof(TEntity).Name} with id {entity.Id} already exists.");
+                if (!_entities.TryAdd(entity.Id, entity))
+                {
+                    throw new GalralinException($"An entity of type {typeof(TEntity).Name} with id {entity.Id} already exists.");
+                }
             }
 
             return Task.FromResult(entity);
@@ -221,22 +235,29 @@ namespace Ixtetor.Galralin.Domain.Repositories
 
         public Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            if (!_entities.ContainsKey(entity.Id))
+            lock (_entities)
             {
-                throw new EntityNotFoundException(typeof(TEntity), entity.Id);
+                if (!_entities.ContainsKey(entity.Id))
+                {
+                    throw new EntityNotFoundException(typeof(TEntity), entity.Id);
+                }
+
+                auditPropertySetter.SetModificationProperties(entity);
+                RenewConcurrencyStamp(entity);
+                _entities[entity.Id] = entity;
             }
 
-            auditPropertySetter.SetModificationProperties(entity);
-            RenewConcurrencyStamp(entity);
-            _entities[entity.Id] = entity;
             return Task.FromResult(entity);
         }
 
         public Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default)
         {
-            foreach (var entity in GetQueryable().Where(predicate).ToList())
+            lock (_entities)
             {
-                _entities.TryRemove(entity.Id, out _);
+                foreach (var entity in GetQueryable().Where(predicate).ToList())
+                {
+                    _entities.Remove(entity.Id);
+                }
             }
 
             return Task.CompletedTask;

@@ -98,14 +98,15 @@ namespace Microsoft.Extensions.DependencyInjection
 
         internal static ServiceRegistrationActionList GetRegistrationActions(IServiceCollection services)
         {
-            var actions = services.FirstOrDefault(x => x.ServiceType == typeof(ServiceRegistrationActionList))?.ImplementationInstance;
+            var actions = (ServiceRegistrationActionList?)services
+                .FirstOrDefault(x => x.ServiceType == typeof(ServiceRegistrationActionList))?.ImplementationInstance;
             if (actions == null)
             {
-                actions = new ServiceRegistrationActionList();
+                actions = [];
                 services.AddSingleton(actions);
             }
 
-            return (ServiceRegistrationActionList)actions;
+            return actions;
         }
     }
 
