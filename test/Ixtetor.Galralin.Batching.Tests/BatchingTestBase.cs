@@ -76,8 +76,8 @@ public abstract class BatchingTestBase
         header ??= ["Code", "Name", "Price"];
         var stream = new MemoryStream();
         var isCsv = fileType == GalralinBatchingFileType.Csv;
-        stream.SaveAs(rows.Select(row => header.Zip(row).ToDictionary(x => x.First, x => x.Second)).ToList(),
-            excelType: isCsv ? ExcelType.CSV : ExcelType.XLSX);
+        stream.SaveAs(rows.Prepend(header).Select(row => header.Zip(row).ToDictionary(x => x.First, x => x.Second)).ToList(),
+            printHeader: false, excelType: isCsv ? ExcelType.CSV : ExcelType.XLSX);
         stream.Position = 0;
         return isCsv ? new RemoteStreamContent(stream, "rows.csv", "text/csv") : new RemoteStreamContent(stream, "rows.xlsx", "application/xlsx");
     }
