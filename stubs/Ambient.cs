@@ -109,15 +109,10 @@ namespace Ixtetor.Galralin.Tracing
 {
     public interface ICorrelationIdProvider
     {
-        string? Get();
-
         IDisposable Change(string? correlationId);
     }
 
-    public class CorrelationIdProvider : AmbientValue<string>, ICorrelationIdProvider
-    {
-        public string? Get() => Value;
-    }
+    public class CorrelationIdProvider : AmbientValue<string>, ICorrelationIdProvider;
 }
 
 namespace Ixtetor.Galralin.Guids

@@ -1,5 +1,4 @@
 // Stand-in for the Galralin framework: application services, DTOs and the framework's service registrations.
-using System.Security.Claims;
 using Ixtetor.Galralin.Auditing;
 using Ixtetor.Galralin.Authorization;
 using Ixtetor.Galralin.BackgroundJobs;

@@ -6,10 +6,7 @@ namespace Ixtetor.Galralin
 {
     public class GalralinException(string message) : Exception(message);
 
-    public class BusinessException(string? code = null, string? message = null) : Exception(message ?? code)
-    {
-        public string? Code { get; } = code;
-    }
+    public class BusinessException(string? code = null, string? message = null) : Exception(message ?? code);
 
     public class GalralinDbConcurrencyException(string message) : GalralinException(message);
 
@@ -122,12 +119,6 @@ namespace Microsoft.Extensions.Logging
     public static class GalralinLoggerExtensions
     {
         public static void LogException(this ILogger logger, Exception ex, LogLevel? level = null)
-        {
-            logger.Log(level ?? LogLevel.Error, ex, "{Message}", ex.Message);
-            foreach (var key in ex.Data.Keys)
-            {
-                logger.Log(level ?? LogLevel.Error, "{Key} = {Value}", key, ex.Data[key]);
-            }
-        }
+            => logger.Log(level ?? LogLevel.Error, ex, "{Message}", ex.Message);
     }
 }
