@@ -13,12 +13,8 @@ public class EntityBatchConfigurationList
     private readonly List<EntityBatchConfiguration> _configurations = [];
 
     /// <summary>Adds the row type as an entity named after it without "BatchRow".</summary>
-    public EntityBatchConfiguration Add<TEntityRow>(ILocalizableString displayName) where TEntityRow : EntityBatchRow
-    {
-        var configuration = new EntityBatchConfiguration(typeof(TEntityRow), displayName);
-        _configurations.Add(configuration);
-        return configuration;
-    }
+    public void Add<TEntityRow>(ILocalizableString displayName) where TEntityRow : EntityBatchRow
+        => _configurations.Add(new EntityBatchConfiguration(typeof(TEntityRow), displayName));
 
     public EntityBatchConfiguration Get<TEntityRow>() where TEntityRow : EntityBatchRow
         => _configurations.FirstOrDefault(x => x.RowType == typeof(TEntityRow))
