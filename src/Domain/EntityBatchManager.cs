@@ -54,9 +54,9 @@ public class EntityBatchManager<TEntityRow>(
 
     public virtual Task<EntityBatch> ParseAsync(Guid id, Guid userId) => FireAsync(id, userId, A.Parse, null);
 
-    /// <summary>Ends a parse that found errors: Invalid with an invalid rows file, else Parsed.</summary>
+    /// <summary>Ends a failed parse in Invalid, with or without an invalid rows file.</summary>
     public virtual Task CompleteParseAsync(Guid id, Guid userId, string? invalidRowsFileName)
-        => FireAsync(id, userId, A.CompleteParse, null, change: batch => batch.InvalidRowsFileName = invalidRowsFileName);
+        => FireAsync(id, userId, A.CompleteParse, null, change: batch => batch.InvalidRowsFileName = invalidRowsFileName, parseFailed: true);
 
     public virtual Task CompleteParseAsync(Guid id, Guid userId, Dictionary<EntityBatchRowStatus, int> statusCounter)
         => FireAsync(id, userId, A.CompleteParse, null, change: batch =>
@@ -103,7 +103,7 @@ public class EntityBatchManager<TEntityRow>(
         => FireAsync(id, userId, A.Reject, concurrencyStamp, reason);
 
     protected virtual async Task<EntityBatch> FireAsync(Guid id, Guid userId, EntityBatchAction action, string? concurrencyStamp,
-        string? reason = null, Action<EntityBatch>? change = null)
+        string? reason = null, Action<EntityBatch>? change = null, bool parseFailed = false)
     {
         var batch = await repository.GetAsync(id).ConfigureAwait(false);
         if (concurrencyStamp != null && concurrencyStamp != batch.ConcurrencyStamp)
@@ -111,7 +111,7 @@ public class EntityBatchManager<TEntityRow>(
             throw new GalralinDbConcurrencyException($"The entity batch {id} has been changed since it was read.");
         }
 
-        var machine = CreateStateMachine(batch);
+        var machine = CreateStateMachine(batch, parseFailed);
         if (!machine.CanFire(action))
         {
             throw new BusinessException("Batching:ActionNotPermitted", $"The action {action} is not permitted in the status {batch.Status}.");
@@ -128,21 +128,21 @@ public class EntityBatchManager<TEntityRow>(
         return batch;
     }
 
-    protected virtual StateMachine<S, A> CreateStateMachine(EntityBatch batch)
+    protected virtual StateMachine<S, A> CreateStateMachine(EntityBatch batch, bool parseFailed = false)
     {
         var machine = new StateMachine<S, A>(() => batch.Status, status => batch.Status = status);
-        var parsed = () => batch.InvalidRowsFileName == null;
+        var parsed = () => !parseFailed;
 
         machine.Configure(S.Draft).Permit(A.Import, S.Imported).PermitReentry(A.Update).Permit(A.Cancel, S.Cancelled);
         machine.Configure(S.Imported).Permit(A.Parse, S.Parsing).PermitReentry(A.Update).Permit(A.ClearData, S.Draft)
             .Permit(A.Cancel, S.Cancelled);
-        machine.Configure(S.Parsing).PermitIf(A.CompleteParse, S.Parsed, parsed, "no invalid rows file")
-            .PermitIf(A.CompleteParse, S.Invalid, () => !parsed(), "an invalid rows file")
+        machine.Configure(S.Parsing).PermitIf(A.CompleteParse, S.Parsed, parsed, "the status counter")
+            .PermitIf(A.CompleteParse, S.Invalid, () => !parsed(), "a failed parse")
             .Permit(A.Import, S.Imported).Permit(A.Cancel, S.Cancelled);
         machine.Configure(S.Parsed).Permit(A.Submit, S.Submitted).PermitReentry(A.Update).Permit(A.ClearData, S.Draft)
             .Permit(A.Cancel, S.Cancelled);
-        machine.Configure(S.Invalid).Permit(A.Import, S.Imported).PermitIf(A.CompleteParse, S.Parsed, parsed, "no invalid rows file")
-            .PermitReentryIf(A.CompleteParse, () => !parsed(), "an invalid rows file")
+        machine.Configure(S.Invalid).Permit(A.Import, S.Imported).PermitIf(A.CompleteParse, S.Parsed, parsed, "the status counter")
+            .PermitReentryIf(A.CompleteParse, () => !parsed(), "a failed parse")
             .PermitReentry(A.Update).Permit(A.ClearData, S.Draft).Permit(A.Cancel, S.Cancelled);
         machine.Configure(S.Submitted).Permit(A.Accept, S.Accepted).Permit(A.Reject, S.Rejected).Permit(A.Cancel, S.Cancelled);
         machine.Configure(S.Accepted).Permit(A.Approve, S.Approved).Permit(A.Reject, S.Rejected).Permit(A.Cancel, S.Cancelled);

@@ -159,6 +159,7 @@ public class FileErrorTests : BatchingTestBase
 
         Assert.Equal(0, result.AllCount);
         Assert.Contains(Logs, x => x.Contains("No rows found to import."));
+        Assert.Equal(EntityBatchStatus.Invalid, (await Batches.GetStateAsync(id)).Status);
         var file = await Batches.GetImportInvalidFileAsync(id, new GetImportEntityBatchRowsFileInput { Token = result.InvalidRowsToken! });
         Assert.Empty(ReadRows(file));
     }
