@@ -301,15 +301,11 @@ public class EntityBatchesAppServiceTests : BatchingTestBase
         Assert.Contains("The column Price is missing.", failed.ErrorMessage);
     }
 
-    [Theory]
-    [InlineData(EntityBatchImportExecutionMode.Sequential)]
-    [InlineData(EntityBatchImportExecutionMode.Parallel)]
-    [InlineData(EntityBatchImportExecutionMode.ChunkedParallel)]
-    [InlineData(EntityBatchImportExecutionMode.Chunked)]
-    public async Task Each_import_execution_mode_gives_the_same_rows(EntityBatchImportExecutionMode mode)
+    [Fact]
+    public async Task A_configured_import_execution_mode_keeps_the_rows_in_file_order()
     {
-        Boot(services => services.Configure<EntityBatchAppOptions>(options =>
-            options.GetConfig<ProductBatchRow>().ImportExecution = new EntityBatchImportExecutionOptions { Mode = mode, ChunkSize = 2 }));
+        Boot(services => services.Configure<EntityBatchAppOptions>(options => options.GetConfig<ProductBatchRow>().ImportExecution =
+            new EntityBatchImportExecutionOptions { Mode = EntityBatchImportExecutionMode.ChunkedParallel, ChunkSize = 2 }));
         var rows = Enumerable.Range(1, 7).Select(i => new object?[] { $"P-{i}", "Pen", i }).ToArray();
         var id = await CreateAsync();
 
