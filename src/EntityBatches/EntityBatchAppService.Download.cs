@@ -96,6 +96,7 @@ public abstract partial class EntityBatchAppService<
             using (StartActivity("GenerateRowsFileAsync"))
                 content = await GenerateRowsFileAsync(entity, rows, fileName).ConfigureAwait(false);
 
+            using (content)
             using (StartActivity("SaveBlob"))
                 await BlobContainer.SaveAsync(
                         blobName,
