@@ -51,10 +51,8 @@ public abstract class BatchingBatchesAppService : GalralinBatchingAppService
         // repository.
         using (Repository.DisableTracking())
         {
-            var entity = await Repository.GetAsync(id)
+            return await Repository.GetAsync(id)
                 .ConfigureAwait(false);
-
-            return entity;
         }
     }
 
@@ -62,10 +60,8 @@ public abstract class BatchingBatchesAppService : GalralinBatchingAppService
     {
         using var activity = StartActivity("GetFileToken");
 
-        var r = await Repository.GetFileTokenAsync(id)
+        return await Repository.GetFileTokenAsync(id)
             .ConfigureAwait(false);
-
-        return r;
     }
 
     protected virtual async Task<IReadOnlyList<EntityBatchDto>> MapToDtosAsync(List<EntityBatch> items)

@@ -87,7 +87,7 @@ public abstract partial class EntityBatchAppService<
 
         return new ImportEntityBatchRowsFromFileOutput
         {
-            Id = entity.Id!,
+            Id = entity.Id,
             ConcurrencyStamp = entity.ConcurrencyStamp,
             InvalidRowsToken = parseRowsResult.DownloadToken,
             AllCount = parseRowsResult.AllCount,

@@ -389,11 +389,9 @@ public abstract partial class EntityBatchAppService<
         GalralinBatchingFileType fileType,
         bool ignoreStatusReason) where T : class, new()
     {
-        var stream = await ExporterProvider.ExportAsync(
+        return await ExporterProvider.ExportAsync(
                 entityBatchRows,
                 fileName: fileName,
                 fileType: fileType).ConfigureAwait(false);
-
-        return stream;
     }
 }

@@ -38,14 +38,12 @@ public abstract partial class EntityBatchAppService<
                 input.RowsType
                 ).ConfigureAwait(false);
 
-        var downloadToken = await GenerateDownloadTokenAsync(
+        return await GenerateDownloadTokenAsync(
                         id,
                         blob.FileName,
                         blob.ContentType,
                         input.RowsType
                         ).ConfigureAwait(false);
-
-        return downloadToken;
     }
 
     public virtual async Task<DownloadTokenResultDto> GenerateDownloadTokenAsync(
@@ -64,9 +62,7 @@ public abstract partial class EntityBatchAppService<
         EntityBatch entityBatch,
         GenerateDownloadTokenInput input)
     {
-        var downloadToken = await GenerateDownloadTokenAsync(entityBatch.Id).ConfigureAwait(false);
-
-        return downloadToken;
+        return await GenerateDownloadTokenAsync(entityBatch.Id).ConfigureAwait(false);
     }
 
     #endregion

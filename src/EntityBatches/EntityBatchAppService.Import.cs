@@ -55,7 +55,7 @@ public abstract partial class EntityBatchAppService<
 
         Logger.LogInformation("InternalParseRowsFromFileAsync: resultDto {@result}", resultDto);
 
-        using (var completedParseActivity = StartActivity("CompletedParse"))
+        using (StartActivity("CompletedParse"))
         {
             if (result.HasError)
             {
@@ -68,11 +68,10 @@ public abstract partial class EntityBatchAppService<
 
                 if (string.IsNullOrWhiteSpace(result.InvalidRowsToken))
                 {
-                    var downloadToken = await GenerateInvalidRowsDownloadTokenAsync(id, invalidRows, input.FileType).ConfigureAwait(false);
-                    resultDto.DownloadToken = downloadToken;
+                    resultDto.DownloadToken = await GenerateInvalidRowsDownloadTokenAsync(id, invalidRows, input.FileType).ConfigureAwait(false);
                 }
 
-                using (var completedActivity = StartActivity("EntityCompletedParse"))
+                using (StartActivity("EntityCompletedParse"))
                     await Manager.CompleteParseAsync(
                             id,
                             CurrentUser.GetId(),
@@ -92,14 +91,14 @@ public abstract partial class EntityBatchAppService<
                             .ToDictionary(x => x.Status, x => x.Count);
                 }
 
-                using (var completedActivity = StartActivity("EntityCompletedParse"))
+                using (StartActivity("EntityCompletedParse"))
                     await Manager.CompleteParseAsync(
                             id,
                             CurrentUser.GetId(),
                             statusCounter
                             ).ConfigureAwait(false);
 
-                using (var activity2 = StartActivity("InsertRows"))
+                using (StartActivity("InsertRows"))
                     await RowRepository
                         .InsertManyAsync(rows)
                         .ConfigureAwait(false);
@@ -124,7 +123,7 @@ public abstract partial class EntityBatchAppService<
 
         if (result.Rows.Count == 0)
         {
-            Logger.LogWarning($"ParseAndValidateAsync: no rows found to import");
+            Logger.LogWarning("ParseAndValidateAsync: no rows found to import");
             result.Exception = new Exception(L["NoRowsFoundToImport"]);
             return result;
         }
@@ -182,13 +181,11 @@ public abstract partial class EntityBatchAppService<
     {
         var dtoRows = invalidRows.Select(x => MapRowToDto(x)).ToList().AsReadOnly();
 
-        var stream = await ExportInvalidRowsAsync(
+        return await ExportInvalidRowsAsync(
                 dtoRows,
                 fileName,
                 fileType)
             .ConfigureAwait(false);
-
-        return stream;
     }
 
     protected virtual async Task<IRemoteStreamContent> ExportInvalidRowsAsync(
@@ -196,12 +193,11 @@ public abstract partial class EntityBatchAppService<
         string fileName,
         GalralinBatchingFileType fileType)
     {
-        var stream = await ExporterProvider.ExportAsync(
+        return await ExporterProvider.ExportAsync(
                 invalidRows,
                 fileName: fileName,
                 fileType: fileType)
             .ConfigureAwait(false);
-        return stream;
     }
 
     protected virtual TDto MapRowToDto(ImportEntityBatchRow<TRowDto> importRow)

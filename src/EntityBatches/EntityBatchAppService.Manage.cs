@@ -24,7 +24,6 @@ public abstract partial class EntityBatchAppService<
 
     public virtual async Task<string> GetDotGraphAsync(Guid id)
     {
-        var dotGraph = await Manager.GetDotGraphAsync(id).ConfigureAwait(false);
-        return dotGraph;
+        return await Manager.GetDotGraphAsync(id).ConfigureAwait(false);
     }
 }

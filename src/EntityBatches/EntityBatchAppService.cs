@@ -109,10 +109,9 @@ public abstract partial class EntityBatchAppService<
             }
         }
 
-        var invalidRows = cacheItem.Rows;
         var fileName = await GenerateInvalidRowsFileNameAsync(null).ConfigureAwait(false);
         return await GenerateRowsFileAsync(
-            invalidRows,
+            cacheItem.Rows,
             fileName,
             cacheItem.FileType,
             ignoreStatusReason: false

@@ -173,8 +173,7 @@ public class EntityBatchParseFileJob(IServiceScopeFactory serviceScopeFactory) :
         var entityOptions = options.Entities.GetByEntity(entityName);
         var appOption = appOptions.GetConfig(entityOptions.RowType);
         var appServiceObj = serviceProvider.GetRequiredService(appOption.ServiceType);
-        var appService = appServiceObj as IEntityBatchAppService
+        return appServiceObj as IEntityBatchAppService
             ?? throw new GalralinException($"EntityBatchAppService not found {entityOptions.RowType} appService: {appOption.ServiceType} appServiceObj: {appServiceObj?.GetType().FullName}");
-        return appService;
     }
 }

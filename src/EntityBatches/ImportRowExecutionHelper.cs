@@ -190,9 +190,8 @@ public static class ImportRowExecutionHelper
                 break;
 
             case EntityBatchImportExecutionMode.Chunked:
-                var chunkSize2 = ResolveChunkSize(options);
                 var offset = 0;
-                foreach (var chunk in items.Chunk(chunkSize2))
+                foreach (var chunk in items.Chunk(ResolveChunkSize(options)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var chunkArray = chunk as TItem[] ?? [.. chunk];
