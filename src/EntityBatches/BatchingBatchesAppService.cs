@@ -99,11 +99,11 @@ public abstract class BatchingBatchesAppService : GalralinBatchingAppService
 
         if (dto.CreatorId.HasValue)
         {
-            if (userDictionary.TryGetValue(dto.CreatorId.Value, out var identityUser))
+            if (userDictionary.TryGetValue(dto.CreatorId.Value, out var creatorUser))
             {
                 // A missing user leaves the name unset, and an empty name or surname still gives
                 // the joining space.
-                dto.Creator = identityUser.Name + " " + identityUser.Surname;
+                dto.Creator = creatorUser.Name + " " + creatorUser.Surname;
             }
         }
 

@@ -29,7 +29,7 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scopped
+    #region Scoped
 
     #endregion
 

@@ -27,7 +27,7 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scopped
+    #region Scoped
 
     #endregion
 
@@ -153,8 +153,8 @@ public abstract partial class EntityBatchAppService<
         var invalidRowsToken = entity.GetInvalidRowsToken();
         if (!invalidRowsToken.IsNullOrWhiteSpace())
         {
-            var isExist = await BlobContainer.ExistsAsync(invalidRowsToken).ConfigureAwait(false);
-            if (!isExist)
+            var exists = await BlobContainer.ExistsAsync(invalidRowsToken).ConfigureAwait(false);
+            if (!exists)
             {
                 throw new GalralinAuthorizationException("Invalid download token: " + invalidRowsToken);
             }
@@ -346,24 +346,24 @@ public abstract partial class EntityBatchAppService<
             suffixName = suffixName.EnsureStartsWith('-');
         }
 
-        string sb1, sb2;
+        string entityNamePart, batchNamePart;
         if (entity != null)
         {
-            sb1 = BatchConfig.EntityName ?? "";
-            sb2 = "-" + entity.Name;
+            entityNamePart = BatchConfig.EntityName ?? "";
+            batchNamePart = "-" + entity.Name;
         }
         else
         {
-            sb1 = BatchConfig.EntityName ?? "";
-            sb2 = string.Empty;
+            entityNamePart = BatchConfig.EntityName ?? "";
+            batchNamePart = string.Empty;
         }
 
         if (middleFileName?.Length > 0)
         {
-            return $"{sb1}{middleFileName}{sb2}{suffixName}".ToFileName();
+            return $"{entityNamePart}{middleFileName}{batchNamePart}{suffixName}".ToFileName();
         }
 
-        return $"{sb1}{sb2}{suffixName}".ToFileName();
+        return $"{entityNamePart}{batchNamePart}{suffixName}".ToFileName();
     }
 
     protected virtual Task<string?>

@@ -144,7 +144,7 @@ public abstract partial class EntityBatchAppService<
         {
             var invalidRowsFileName = await GenerateInvalidRowsFileNameAsync(entity).ConfigureAwait(false);
 
-            using var stream = await ExportInvalidRowsAsync(
+            using var content = await ExportInvalidRowsAsync(
                     entity,
                     invalidRows,
                     invalidRowsFileName,
@@ -153,19 +153,19 @@ public abstract partial class EntityBatchAppService<
 
             await BlobContainer.SaveAsync(
                     invalidRowsFileName,
-                    stream.GetStream(),
+                    content.GetStream(),
                     overrideExisting: true
                     ).ConfigureAwait(false);
             
             result.InvalidRowsFileName = invalidRowsFileName;
-            var resultDto = await GenerateDownloadTokenAsync(
+            var downloadToken = await GenerateDownloadTokenAsync(
                     entity.Id,
-                    stream.FileName,
-                    stream.ContentType,
+                    content.FileName,
+                    content.ContentType,
                     EntityBatchRowsAsExcelType.InvalidRows
                     ).ConfigureAwait(false);
 
-            result.InvalidRowsToken = resultDto.Token;
+            result.InvalidRowsToken = downloadToken.Token;
         }
         else
         {

@@ -20,7 +20,7 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scopped
+    #region Scoped
 
     #endregion
 
@@ -54,12 +54,12 @@ public abstract partial class EntityBatchAppService<
     {
         using var activity = StartActivity("MapToRows");
 
-        var rowArray = rows as IReadOnlyList<TRowDto> ?? rows.ToList();
+        var rowList = rows as IReadOnlyList<TRowDto> ?? rows.ToList();
 
         var option = GetImportRowExecutionOptions();
         
         return await ImportRowExecutionHelper.ProcessAsync(
-            rowArray, 
+            rowList, 
             row => MapToEntityRowAsync(row, entityBatch),
             option,
             CancellationTokenProvider.Token
@@ -68,8 +68,8 @@ public abstract partial class EntityBatchAppService<
 
     protected virtual EntityBatchImportExecutionOptions GetImportRowExecutionOptions()
     {
-        var entityOptions = AppOptions.GetConfig<TEntityRow>();
-        return entityOptions.ImportExecution ?? AppOptions.DefaultImportExecution;
+        var appConfig = AppOptions.GetConfig<TEntityRow>();
+        return appConfig.ImportExecution ?? AppOptions.DefaultImportExecution;
     }
 
     #endregion

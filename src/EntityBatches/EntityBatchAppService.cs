@@ -32,7 +32,7 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scopped
+    #region Scoped
 
     protected Threading.ICancellationTokenProvider CancellationTokenProvider => LazyServiceProvider.GetRequiredService<Threading.ICancellationTokenProvider>();
     protected IObjectValidator ObjectValidator => LazyServiceProvider.GetRequiredService<IObjectValidator>();

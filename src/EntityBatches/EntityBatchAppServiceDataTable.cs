@@ -59,7 +59,7 @@ namespace Ixtetor.Galralin.Batching.EntityBatches
         protected abstract IEnumerable<TRowDto> GenerateSamplesRows();
         #endregion
 
-        #region Implementing AbstractEntityBatchAppService members
+        #region Implementing EntityBatchAppService members
 
         protected override async Task<ImportEntityBatchRowResult<TRowDto>> ImportFromStreamAsync(
             EntityBatch entityBatch, Stream stream, MemoryStream labelingStream)

@@ -170,10 +170,10 @@ public class EntityBatchParseFileJob(IServiceScopeFactory serviceScopeFactory) :
     /// </summary>
     private IEntityBatchAppService GetService(string entityName, IServiceProvider serviceProvider, GalralinEntityBatchOptions options, EntityBatchAppOptions appOptions)
     {
-        var entityOptions = options.Entities.GetByEntity(entityName);
-        var appOption = appOptions.GetConfig(entityOptions.RowType);
-        var appServiceObj = serviceProvider.GetRequiredService(appOption.ServiceType);
+        var configuration = options.Entities.GetByEntity(entityName);
+        var appConfig = appOptions.GetConfig(configuration.RowType);
+        var appServiceObj = serviceProvider.GetRequiredService(appConfig.ServiceType);
         return appServiceObj as IEntityBatchAppService
-            ?? throw new GalralinException($"EntityBatchAppService not found {entityOptions.RowType} appService: {appOption.ServiceType} appServiceObj: {appServiceObj?.GetType().FullName}");
+            ?? throw new GalralinException($"EntityBatchAppService not found {configuration.RowType} appService: {appConfig.ServiceType} appServiceObj: {appServiceObj?.GetType().FullName}");
     }
 }

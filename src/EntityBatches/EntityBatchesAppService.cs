@@ -119,8 +119,8 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// </summary>
     public virtual async Task<ListResultDto<EntityBatchChangeRecordDto>> GetChangeRecordsAsync(System.Guid id)
     {
-        var change = LazyServiceProvider.GetRequiredService<IEntityBatchChangeRecordRepository>();
-        var changeRecords = await change.GetListAsync(x => x.EntityBatchId == id).ConfigureAwait(false);
+        var changeRecordRepository = LazyServiceProvider.GetRequiredService<IEntityBatchChangeRecordRepository>();
+        var changeRecords = await changeRecordRepository.GetListAsync(x => x.EntityBatchId == id).ConfigureAwait(false);
         changeRecords = changeRecords.OrderBy(x => x.CreationTime).ToList();
 
         // User names are fetched in one query for the distinct ids. An empty id list skips the

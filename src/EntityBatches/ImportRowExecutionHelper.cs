@@ -75,7 +75,7 @@ public static class ImportRowExecutionHelper
                 break;
 
             case EntityBatchImportExecutionMode.ChunkedParallel:
-                var parallelOptions2 = new ParallelOptions
+                var chunkParallelOptions = new ParallelOptions
                 {
                     MaxDegreeOfParallelism = maxDegreeOfParallelism,
                     CancellationToken = cancellationToken
@@ -88,7 +88,7 @@ public static class ImportRowExecutionHelper
                     var chunkArray = chunk as T[] ?? [.. chunk];
                     await Parallel.ForEachAsync(
                         Enumerable.Range(0, chunkArray.Length),
-                        parallelOptions2,
+                        chunkParallelOptions,
                         async (i, ct) => await worker(chunkArray[i]).ConfigureAwait(false)).ConfigureAwait(false);
                 }
 
@@ -167,7 +167,7 @@ public static class ImportRowExecutionHelper
 
             case EntityBatchImportExecutionMode.ChunkedParallel:
                 var chunkSize = ResolveChunkSize(options);
-                var parallelOptions2 = new ParallelOptions
+                var chunkParallelOptions = new ParallelOptions
                 {
                     MaxDegreeOfParallelism = maxDegreeOfParallelism,
                     CancellationToken = cancellationToken
@@ -182,7 +182,7 @@ public static class ImportRowExecutionHelper
                     var chunkStart = start;
                     await Parallel.ForEachAsync(
                         Enumerable.Range(0, chunkArray.Length),
-                        parallelOptions2,
+                        chunkParallelOptions,
                         async (i, ct) => results[chunkStart + i] = await worker(chunkArray[i]).ConfigureAwait(false)).ConfigureAwait(false);
                     start += chunkArray.Length;
                 }
