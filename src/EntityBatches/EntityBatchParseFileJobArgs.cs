@@ -11,15 +11,15 @@ namespace Ixtetor.Galralin.Batching.EntityBatches;
 public class EntityBatchParseFileJobArgs
 {
     public string? CorrelationId { get; set; }
-    public System.Guid Id { get; set; }
-    public System.Guid? TenantId { get; set; }
+    public Guid Id { get; set; }
+    public Guid? TenantId { get; set; }
     public string EntityName { get; set; } = null!;
     /// <summary>
     /// FileToken identifies the uploaded blob, and FileName is the user-facing name.
     /// </summary>
     public string FileToken { get; set; } = null!;
     public string FileName { get; set; } = null!;
-    public System.Guid UserId { get; set; }
+    public Guid UserId { get; set; }
     public string UserName { get; set; } = null!;
     public GalralinBatchingFileType FileType { get; set; }
 }

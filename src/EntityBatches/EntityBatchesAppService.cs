@@ -61,14 +61,14 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// Most per-batch calls follow this pattern: load the batch, pick the handler for its entity
     /// type, then delegate to it.
     /// </summary>
-    public virtual async Task<ListResultDto<string>> GetGrantedActionsAsync(System.Guid id)
+    public virtual async Task<ListResultDto<string>> GetGrantedActionsAsync(Guid id)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         return await appService.GetGrantedActionsAsync(id).ConfigureAwait(false);
     }
 
-    public virtual async Task<string> GetDotGraphAsync(System.Guid id)
+    public virtual async Task<string> GetDotGraphAsync(Guid id)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
 
@@ -97,17 +97,17 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
         };
     }
 
-    public virtual async Task<EntityBatchDto> GetAsync(System.Guid id)
+    public virtual async Task<EntityBatchDto> GetAsync(Guid id)
     {
         return await GetInternalAsync(id).ConfigureAwait(false);
     }
 
-    public virtual async Task<EntityBatchStateDto> GetStateAsync(System.Guid id)
+    public virtual async Task<EntityBatchStateDto> GetStateAsync(Guid id)
     {
         return await GetStateInternalAsync(id).ConfigureAwait(false);
     }
 
-    public virtual async Task<EntityBatchRowStatsDto> GetRowsStateAsync(System.Guid id)
+    public virtual async Task<EntityBatchRowStatsDto> GetRowsStateAsync(Guid id)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
 
@@ -117,7 +117,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// <summary>
     /// Change records are sorted oldest first in memory, after loading.
     /// </summary>
-    public virtual async Task<ListResultDto<EntityBatchChangeRecordDto>> GetChangeRecordsAsync(System.Guid id)
+    public virtual async Task<ListResultDto<EntityBatchChangeRecordDto>> GetChangeRecordsAsync(Guid id)
     {
         var changeRecordRepository = LazyServiceProvider.GetRequiredService<IEntityBatchChangeRecordRepository>();
         var changeRecords = await changeRecordRepository.GetListAsync(x => x.EntityBatchId == id).ConfigureAwait(false);
@@ -152,7 +152,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
         return await GetService(entityName).CreateAsync(input).ConfigureAwait(false);
     }
 
-    public virtual async Task<DownloadTokenResultDto> GenerateDownloadTokenAsync(System.Guid id,
+    public virtual async Task<DownloadTokenResultDto> GenerateDownloadTokenAsync(Guid id,
         GenerateDownloadTokenInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -160,7 +160,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
         return await appService.GenerateDownloadTokenAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task<DownloadTokenResultDto> GetRowsAsExcelDownloadTokenAsync(System.Guid id,
+    public virtual async Task<DownloadTokenResultDto> GetRowsAsExcelDownloadTokenAsync(Guid id,
         GetEntityBatchRowsAsExcelInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -172,7 +172,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// The token records the batch's file name and the xlsx content type. GetUploadedExcelFileAsync
     /// later serves those values from the cache, not from the batch.
     /// </summary>
-    public virtual async Task<DownloadTokenResultDto> GetUploadedExcelFileDownloadTokenAsync(System.Guid id)
+    public virtual async Task<DownloadTokenResultDto> GetUploadedExcelFileDownloadTokenAsync(Guid id)
     {
         var entityBatch = await GetEntityAsync(id).ConfigureAwait(false);
         return await GenerateDownloadTokenAsync(id, entityBatch.FileName,
@@ -184,7 +184,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// and must belong to this batch id.
     /// </summary>
     [AllowAnonymous]
-    public virtual async Task<IRemoteStreamContent> GetUploadedExcelFileAsync(System.Guid id,
+    public virtual async Task<IRemoteStreamContent> GetUploadedExcelFileAsync(Guid id,
         GetUploadedExcelFileInput input)
     {
         // The token is checked before the batch is loaded, so a bad token fails without touching
@@ -215,7 +215,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// handler.
     /// </summary>
     [AllowAnonymous]
-    public virtual async Task<IRemoteStreamContent> GetImportSampleFileAsync(System.Guid id,
+    public virtual async Task<IRemoteStreamContent> GetImportSampleFileAsync(Guid id,
         GetImportEntityBatchRowsSampleFileInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -224,7 +224,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     }
 
     [AllowAnonymous]
-    public virtual async Task<IRemoteStreamContent> GetImportInvalidFileAsync(System.Guid id,
+    public virtual async Task<IRemoteStreamContent> GetImportInvalidFileAsync(Guid id,
         GetImportEntityBatchRowsFileInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -233,7 +233,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     }
     
     [AllowAnonymous]
-    public virtual async Task<IRemoteStreamContent> GetInvalidParsedFileAsync(System.Guid id,
+    public virtual async Task<IRemoteStreamContent> GetInvalidParsedFileAsync(Guid id,
         GetImportEntityBatchRowsFileInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -242,14 +242,14 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     }
 
     [AllowAnonymous]
-    public virtual async Task<IRemoteStreamContent> GetRowsAsExcelFileAsync(System.Guid id,
+    public virtual async Task<IRemoteStreamContent> GetRowsAsExcelFileAsync(Guid id,
         GetEntityBatchRowsFileInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         return await appService.GetRowsAsExcelFileAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task<ImportEntityBatchRowsFromFileOutput> ImportRowsFromFileAsync(System.Guid id,
+    public virtual async Task<ImportEntityBatchRowsFromFileOutput> ImportRowsFromFileAsync(Guid id,
         EntityBatchCreateInputWithStream input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
@@ -258,62 +258,62 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     }
 
     public virtual async Task<ParseEntityBatchRowsFromFileOutput> ParseRowsFromFileAsync(
-        System.Guid id, EntityBatchParseFileInput input)
+        Guid id, EntityBatchParseFileInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         return await appService.ParseRowsFromFileAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task<EntityBatchDto> UpdateAsync(System.Guid id, EntityBatchUpdateDto input)
+    public virtual async Task<EntityBatchDto> UpdateAsync(Guid id, EntityBatchUpdateDto input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         return await appService.UpdateAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task ClearDataAsync(System.Guid id, EntityBatchUpdateInput input)
+    public virtual async Task ClearDataAsync(Guid id, EntityBatchUpdateInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.ClearDataAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task SubmitAsync(System.Guid id, EntityBatchUpdateInput input)
+    public virtual async Task SubmitAsync(Guid id, EntityBatchUpdateInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.SubmitAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task AcceptAsync(System.Guid id, EntityBatchUpdateInput input)
+    public virtual async Task AcceptAsync(Guid id, EntityBatchUpdateInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.AcceptAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task ApproveAsync(System.Guid id, EntityBatchUpdateInput input)
+    public virtual async Task ApproveAsync(Guid id, EntityBatchUpdateInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.ApproveAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task StartAsync(System.Guid id, EntityBatchUpdateInput input)
+    public virtual async Task StartAsync(Guid id, EntityBatchUpdateInput input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.StartAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task CancelAsync(System.Guid id, EntityBatchUpdateInputWithReason input)
+    public virtual async Task CancelAsync(Guid id, EntityBatchUpdateInputWithReason input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
         await appService.CancelAsync(id, input).ConfigureAwait(false); 
     }
 
-    public virtual async Task RejectAsync(System.Guid id, EntityBatchUpdateInputWithReason input)
+    public virtual async Task RejectAsync(Guid id, EntityBatchUpdateInputWithReason input)
     {
         var appService = await GetServiceAsync(id).ConfigureAwait(false);
         
@@ -323,7 +323,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// <summary>
     /// Throws through GetEntityAsync if the batch id is unknown.
     /// </summary>
-    protected virtual async Task<IEntityBatchAppService> GetServiceAsync(System.Guid id)
+    protected virtual async Task<IEntityBatchAppService> GetServiceAsync(Guid id)
     {
         var entity = await GetEntityAsync(id).ConfigureAwait(false);
 
@@ -354,12 +354,12 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
     /// item's Token.
     /// </summary>
     protected virtual async Task<DownloadTokenResultDto> GenerateDownloadTokenAsync(
-        System.Guid entityBatchId, 
+        Guid entityBatchId, 
         string? fileName = null,
         string? contentType = null, 
         EntityBatchRowsAsExcelType? rowsType = default)
     {
-        var cacheKey = System.Guid.NewGuid().ToString("N");
+        var cacheKey = Guid.NewGuid().ToString("N");
 
         await DownloadTokenCache.SetAsync(cacheKey, new EntityBatchRowsDownloadTokenCacheItem()
         {
@@ -370,7 +370,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
             RowsType = rowsType
         }, new DistributedCacheEntryOptions()
         {
-            AbsoluteExpirationRelativeToNow = System.TimeSpan.FromSeconds(30)
+            AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(30)
         }).ConfigureAwait(false);
 
         return new DownloadTokenResultDto { Token = cacheKey };
@@ -378,7 +378,7 @@ public class EntityBatchesAppService : BatchingBatchesAppService, IEntityBatches
 
 
     protected virtual async Task<IDownloadCacheItem> CheckDownloadTokenAsync(string token,
-        System.Guid entityBatchId)
+        Guid entityBatchId)
     {
         var cacheItem = await DownloadTokenCache.GetAsync(token).ConfigureAwait(false);
         // The item's Token must equal the key it was fetched by, and it must have been issued for
