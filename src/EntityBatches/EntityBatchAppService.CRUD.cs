@@ -25,10 +25,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     #region Read
 
     public virtual async Task<EntityBatchDto> GetAsync(

@@ -29,10 +29,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     #region Create
 
     public virtual async Task<CreateEntityBatchOutput> CreateAsync(

@@ -27,10 +27,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     // Caches row token when do parsing
     protected virtual async Task<string> GenerateInvalidRowsDownloadTokenAsync(
         Guid id,

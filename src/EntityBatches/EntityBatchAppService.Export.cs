@@ -22,10 +22,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     #region Download Token
 
 

@@ -20,10 +20,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     #region Mapping
     protected virtual async Task<List<TDto>> MapToDtosAsync(List<TEntityRow> rows)
     {

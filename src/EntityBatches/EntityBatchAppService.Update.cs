@@ -26,10 +26,6 @@ public abstract partial class EntityBatchAppService<
     where TDto : class, IEntityBatchRowOutputDto, new()
     where TRowDto : class, IEntityBatchRowDto, new()
 {
-    #region Scoped
-
-    #endregion
-
     #region Update
 
     public virtual async Task<EntityBatchDto> UpdateAsync(
