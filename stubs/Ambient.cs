@@ -92,7 +92,7 @@ namespace Ixtetor.Galralin.MultiTenancy
     {
         Guid? Id { get; }
 
-        IDisposable Change(Guid? id, string? name = null);
+        IDisposable Change(Guid? id);
     }
 
     public class CurrentTenant : ICurrentTenant
@@ -101,7 +101,7 @@ namespace Ixtetor.Galralin.MultiTenancy
 
         public Guid? Id => _id.Value;
 
-        public IDisposable Change(Guid? id, string? name = null) => _id.Change(id);
+        public IDisposable Change(Guid? id) => _id.Change(id);
     }
 }
 
@@ -146,7 +146,7 @@ namespace Ixtetor.Galralin.Uow
 {
     public interface IUnitOfWork : IDisposable
     {
-        Task CompleteAsync(CancellationToken cancellationToken = default);
+        Task CompleteAsync();
     }
 
     public interface IUnitOfWorkManager
@@ -161,7 +161,7 @@ namespace Ixtetor.Galralin.Uow
 
         private sealed class UnitOfWork : IUnitOfWork
         {
-            public Task CompleteAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+            public Task CompleteAsync() => Task.CompletedTask;
 
             public void Dispose()
             {

@@ -37,8 +37,7 @@ namespace System
     {
         public static bool IsNullOrWhiteSpace([NotNullWhen(false)] this string? str) => string.IsNullOrWhiteSpace(str);
 
-        public static string EnsureStartsWith(this string str, char c, StringComparison comparisonType = StringComparison.Ordinal)
-            => str.StartsWith(c.ToString(), comparisonType) ? str : c + str;
+        public static string EnsureStartsWith(this string str, char c) => str.StartsWith(c) ? str : c + str;
 
         public static string RemovePostFix(this string str, params string[] postFixes)
         {
@@ -118,7 +117,7 @@ namespace Microsoft.Extensions.Logging
 {
     public static class GalralinLoggerExtensions
     {
-        public static void LogException(this ILogger logger, Exception ex, LogLevel? level = null)
-            => logger.Log(level ?? LogLevel.Error, ex, "{Message}", ex.Message);
+        public static void LogException(this ILogger logger, Exception ex)
+            => logger.Log(LogLevel.Error, ex, "{Message}", ex.Message);
     }
 }

@@ -161,17 +161,17 @@ namespace Ixtetor.Galralin.Domain.Repositories
 
     public interface IRepository<TEntity, TKey> : IRepository where TEntity : Entity<TKey>
     {
-        Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default);
+        Task<TEntity> GetAsync(TKey id);
 
-        Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default);
+        Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate);
 
-        Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
+        Task<TEntity> InsertAsync(TEntity entity);
 
-        Task InsertManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default);
+        Task InsertManyAsync(IEnumerable<TEntity> entities);
 
-        Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default);
+        Task<TEntity> UpdateAsync(TEntity entity);
 
-        Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default);
+        Task DeleteAsync(Expression<Func<TEntity, bool>> predicate);
     }
 
     public static class RepositoryExtensions
@@ -199,7 +199,7 @@ namespace Ixtetor.Galralin.Domain.Repositories
             }
         }
 
-        public Task<TEntity> GetAsync(TKey id, bool includeDetails = true, CancellationToken cancellationToken = default)
+        public Task<TEntity> GetAsync(TKey id)
         {
             lock (_entities)
             {
@@ -207,10 +207,10 @@ namespace Ixtetor.Galralin.Domain.Repositories
             }
         }
 
-        public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate, bool includeDetails = false, CancellationToken cancellationToken = default)
+        public Task<List<TEntity>> GetListAsync(Expression<Func<TEntity, bool>> predicate)
             => Task.FromResult(GetQueryable().Where(predicate).ToList());
 
-        public Task<TEntity> InsertAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
+        public Task<TEntity> InsertAsync(TEntity entity)
         {
             auditPropertySetter.SetCreationProperties(entity);
             RenewConcurrencyStamp(entity);
@@ -225,15 +225,15 @@ namespace Ixtetor.Galralin.Domain.Repositories
             return Task.FromResult(entity);
         }
 
-        public async Task InsertManyAsync(IEnumerable<TEntity> entities, bool autoSave = false, CancellationToken cancellationToken = default)
+        public async Task InsertManyAsync(IEnumerable<TEntity> entities)
         {
             foreach (var entity in entities)
             {
-                await InsertAsync(entity, autoSave, cancellationToken).ConfigureAwait(false);
+                await InsertAsync(entity).ConfigureAwait(false);
             }
         }
 
-        public Task<TEntity> UpdateAsync(TEntity entity, bool autoSave = false, CancellationToken cancellationToken = default)
+        public Task<TEntity> UpdateAsync(TEntity entity)
         {
             lock (_entities)
             {
@@ -250,7 +250,7 @@ namespace Ixtetor.Galralin.Domain.Repositories
             return Task.FromResult(entity);
         }
 
-        public Task DeleteAsync(Expression<Func<TEntity, bool>> predicate, bool autoSave = false, CancellationToken cancellationToken = default)
+        public Task DeleteAsync(Expression<Func<TEntity, bool>> predicate)
         {
             lock (_entities)
             {
@@ -284,13 +284,13 @@ namespace Ixtetor.Galralin.Identity
 
     public interface IIdentityUserRepository : Domain.Repositories.IRepository<IdentityUser, Guid>
     {
-        Task<List<IdentityUser>> GetListByIdsAsync(IEnumerable<Guid> ids, bool includeDetails = false, CancellationToken cancellationToken = default);
+        Task<List<IdentityUser>> GetListByIdsAsync(IEnumerable<Guid> ids);
     }
 
     public class MemoryIdentityUserRepository(IAuditPropertySetter auditPropertySetter)
         : Domain.Repositories.MemoryRepository<IdentityUser, Guid>(auditPropertySetter), IIdentityUserRepository
     {
-        public Task<List<IdentityUser>> GetListByIdsAsync(IEnumerable<Guid> ids, bool includeDetails = false, CancellationToken cancellationToken = default)
-            => GetListAsync(x => ids.Contains(x.Id), includeDetails, cancellationToken);
+        public Task<List<IdentityUser>> GetListByIdsAsync(IEnumerable<Guid> ids)
+            => GetListAsync(x => ids.Contains(x.Id));
     }
 }

@@ -42,13 +42,13 @@ namespace Ixtetor.Galralin.EventBus.Distributed
 
     public interface IDistributedEventBus
     {
-        Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class;
+        Task PublishAsync<TEvent>(TEvent eventData) where TEvent : class;
     }
 
     /// <summary>Calls every registered handler of the event type, in this process.</summary>
     public class DistributedEventBus(IServiceProvider serviceProvider) : IDistributedEventBus
     {
-        public async Task PublishAsync<TEvent>(TEvent eventData, bool onUnitOfWorkComplete = true, bool useOutbox = true) where TEvent : class
+        public async Task PublishAsync<TEvent>(TEvent eventData) where TEvent : class
         {
             foreach (var handler in serviceProvider.GetServices<IDistributedEventHandler<TEvent>>())
             {

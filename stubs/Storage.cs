@@ -24,25 +24,23 @@ namespace Ixtetor.Galralin.Caching
 {
     public interface IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
     {
-        Task<TCacheItem?> GetAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default);
+        Task<TCacheItem?> GetAsync(TCacheKey key);
 
-        Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions? options = null, bool? hideErrors = null,
-            bool considerUow = false, CancellationToken token = default);
+        Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions? options = null);
     }
 
     /// <summary>Stores the items as JSON in Microsoft's distributed cache, under the item type's name and the key.</summary>
     public class DistributedCache<TCacheItem, TCacheKey>(IDistributedCache cache, IJsonSerializer serializer)
         : IDistributedCache<TCacheItem, TCacheKey> where TCacheItem : class
     {
-        public async Task<TCacheItem?> GetAsync(TCacheKey key, bool? hideErrors = null, bool considerUow = false, CancellationToken token = default)
+        public async Task<TCacheItem?> GetAsync(TCacheKey key)
         {
-            var value = await cache.GetStringAsync(NormalizeKey(key), token).ConfigureAwait(false);
+            var value = await cache.GetStringAsync(NormalizeKey(key)).ConfigureAwait(false);
             return value == null ? null : serializer.Deserialize<TCacheItem>(value);
         }
 
-        public Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions? options = null, bool? hideErrors = null,
-            bool considerUow = false, CancellationToken token = default)
-            => cache.SetStringAsync(NormalizeKey(key), serializer.Serialize(value), options ?? new DistributedCacheEntryOptions(), token);
+        public Task SetAsync(TCacheKey key, TCacheItem value, DistributedCacheEntryOptions? options = null)
+            => cache.SetStringAsync(NormalizeKey(key), serializer.Serialize(value), options ?? new DistributedCacheEntryOptions());
 
         private static string NormalizeKey(TCacheKey key) => $"{typeof(TCacheItem).FullName}:{key}";
     }
@@ -52,15 +50,15 @@ namespace Ixtetor.Galralin.BlobStoring
 {
     public interface IBlobContainer
     {
-        Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default);
+        Task SaveAsync(string name, Stream stream, bool overrideExisting = false);
 
-        Task SaveAsync(string name, byte[] bytes, bool overrideExisting = false, CancellationToken cancellationToken = default);
+        Task SaveAsync(string name, byte[] bytes, bool overrideExisting = false);
 
-        Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default);
+        Task<Stream> GetAsync(string name);
 
-        Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default);
+        Task<Stream?> GetOrNullAsync(string name);
 
-        Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default);
+        Task<bool> ExistsAsync(string name);
     }
 
     public interface IBlobContainer<TContainer> : IBlobContainer where TContainer : class;
@@ -70,14 +68,14 @@ namespace Ixtetor.Galralin.BlobStoring
     {
         private readonly ConcurrentDictionary<string, byte[]> _blobs = new();
 
-        public async Task SaveAsync(string name, Stream stream, bool overrideExisting = false, CancellationToken cancellationToken = default)
+        public async Task SaveAsync(string name, Stream stream, bool overrideExisting = false)
         {
             using var memoryStream = new MemoryStream();
-            await stream.CopyToAsync(memoryStream, cancellationToken).ConfigureAwait(false);
-            await SaveAsync(name, memoryStream.ToArray(), overrideExisting, cancellationToken).ConfigureAwait(false);
+            await stream.CopyToAsync(memoryStream).ConfigureAwait(false);
+            await SaveAsync(name, memoryStream.ToArray(), overrideExisting).ConfigureAwait(false);
         }
 
-        public Task SaveAsync(string name, byte[] bytes, bool overrideExisting = false, CancellationToken cancellationToken = default)
+        public Task SaveAsync(string name, byte[] bytes, bool overrideExisting = false)
         {
             if (!overrideExisting && _blobs.ContainsKey(name))
             {
@@ -88,14 +86,14 @@ namespace Ixtetor.Galralin.BlobStoring
             return Task.CompletedTask;
         }
 
-        public async Task<Stream> GetAsync(string name, CancellationToken cancellationToken = default)
-            => await GetOrNullAsync(name, cancellationToken).ConfigureAwait(false)
+        public async Task<Stream> GetAsync(string name)
+            => await GetOrNullAsync(name).ConfigureAwait(false)
                ?? throw new GalralinException($"Could not find the BLOB {name} in the container {typeof(TContainer).Name}.");
 
-        public Task<Stream?> GetOrNullAsync(string name, CancellationToken cancellationToken = default)
+        public Task<Stream?> GetOrNullAsync(string name)
             => Task.FromResult<Stream?>(_blobs.TryGetValue(name, out var bytes) ? new MemoryStream(bytes, false) : null);
 
-        public Task<bool> ExistsAsync(string name, CancellationToken cancellationToken = default) => Task.FromResult(_blobs.ContainsKey(name));
+        public Task<bool> ExistsAsync(string name) => Task.FromResult(_blobs.ContainsKey(name));
     }
 }
 
